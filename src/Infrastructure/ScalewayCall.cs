@@ -18,8 +18,8 @@ internal sealed record ScalewayCall(
     string? Body)
 {
     /// <summary>A call with no body.</summary>
-    public static ScalewayCall Get(string operation, string path, IReadOnlyList<KeyValuePair<string, string>> query)
-        => new(HttpMethod.Get, operation, path, query, Body: null);
+    public static ScalewayCall Get(string operation, string path, IReadOnlyList<KeyValuePair<string, string>>? query = null)
+        => new(HttpMethod.Get, operation, path, query ?? System.Array.Empty<KeyValuePair<string, string>>(), Body: null);
 
     /// <summary>A call whose body is the given wire payload, sent as JSON.</summary>
     public static ScalewayCall Post<TBody>(string operation, string path, TBody body)
