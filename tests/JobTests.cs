@@ -7,8 +7,6 @@ using Hostpanel.Sdk.Plugins.VirtualServers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using Renrelia.Hostpanel.Plugins.Scaleway.Application;
-using Renrelia.Hostpanel.Plugins.Scaleway.Domain.Enums;
-using Renrelia.Hostpanel.Plugins.Scaleway.Domain.Exceptions;
 using ScalewayHost;
 using static Hostpanel.Sdk.Plugins.Enums.PanelOperationOutcome;
 

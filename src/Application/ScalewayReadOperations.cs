@@ -18,36 +18,15 @@ internal sealed class ScalewayReadOperations(TimeProvider time, IScalewayMarks m
     private readonly IScalewayMarks _marks = marks;
 
     /// <summary>The zone's available images, each under its display name.</summary>
-    public async Task<ValueResult<IReadOnlyList<VirtualServerImage>, PanelRefusalReason>> ListImagesAsync(
-        IScalewayApi api, string? zone, CancellationToken ct)
-    {
-        if (!ScalewayZones.IsValid(zone))
-        {
-            return Refused<IReadOnlyList<VirtualServerImage>>(PanelRefusalReason.ProvisioningUnavailable);
-        }
-
-        var images = await api.ListImagesAsync(zone, ct);
-        return images.Failure is { } failure
-            ? Refused<IReadOnlyList<VirtualServerImage>>(ScalewayErrors.ToRefusal(failure))
-            : ValueResult<IReadOnlyList<VirtualServerImage>, PanelRefusalReason>.Done(
-                images.Value.Select(image => new VirtualServerImage(image.Id, image.DisplayName)).ToList());
-    }
+    public Task<ValueResult<IReadOnlyList<VirtualServerImage>, PanelRefusalReason>> ListImagesAsync(
+        IScalewayApi api, string? zone, CancellationToken ct) =>
+        CatalogueAsync(zone, valid => api.ListImagesAsync(valid, ct),
+            image => new VirtualServerImage(image.Id, image.DisplayName));
 
     /// <summary>The zone's plans on offer.</summary>
-    public async Task<ValueResult<IReadOnlyList<VirtualServerPlan>, PanelRefusalReason>> ListPlansAsync(
-        IScalewayApi api, string? zone, CancellationToken ct)
-    {
-        if (!ScalewayZones.IsValid(zone))
-        {
-            return Refused<IReadOnlyList<VirtualServerPlan>>(PanelRefusalReason.ProvisioningUnavailable);
-        }
-
-        var plans = await api.ListPlansAsync(zone, ct);
-        return plans.Failure is { } failure
-            ? Refused<IReadOnlyList<VirtualServerPlan>>(ScalewayErrors.ToRefusal(failure))
-            : ValueResult<IReadOnlyList<VirtualServerPlan>, PanelRefusalReason>.Done(
-                plans.Value.Select(plan => plan.ToVirtualServerPlan()).ToList());
-    }
+    public Task<ValueResult<IReadOnlyList<VirtualServerPlan>, PanelRefusalReason>> ListPlansAsync(
+        IScalewayApi api, string? zone, CancellationToken ct) =>
+        CatalogueAsync(zone, valid => api.ListPlansAsync(valid, ct), plan => plan.ToVirtualServerPlan());
 
     /// <summary>
     /// Succeeds when the project's servers can be read in the zone. A refused key is invalid
@@ -124,6 +103,24 @@ internal sealed class ScalewayReadOperations(TimeProvider time, IScalewayMarks m
     private async Task<VirtualServerPowerState?> PowerStateOfAsync(ScalewayServer server, CancellationToken ct) =>
         server.PowerStateWhen(await _marks.IsSetAsync(server.Location.Id, ScalewayMark.Suspended, ct));
 
-    private static ValueResult<T, PanelRefusalReason> Refused<T>(PanelRefusalReason reason) =>
-        ValueResult<T, PanelRefusalReason>.Refused(reason);
+    /// <summary>
+    /// One of the zone's catalogues in the panel's terms. A zone that is missing or not a zone is
+    /// refused as unavailable, as a create refuses it.
+    /// </summary>
+    private static async Task<ValueResult<IReadOnlyList<TPanel>, PanelRefusalReason>> CatalogueAsync<TScaleway, TPanel>(
+        string? zone,
+        Func<string, Task<ScalewayResult<IReadOnlyList<TScaleway>>>> read,
+        Func<TScaleway, TPanel> toPanel)
+        where TScaleway : class
+    {
+        if (!ScalewayZones.IsValid(zone))
+        {
+            return ValueResult<IReadOnlyList<TPanel>, PanelRefusalReason>.Refused(PanelRefusalReason.ProvisioningUnavailable);
+        }
+
+        var items = await read(zone);
+        return items.Failure is { } failure
+            ? ValueResult<IReadOnlyList<TPanel>, PanelRefusalReason>.Refused(ScalewayErrors.ToRefusal(failure))
+            : ValueResult<IReadOnlyList<TPanel>, PanelRefusalReason>.Done(items.Value.Select(toPanel).ToList());
+    }
 }
