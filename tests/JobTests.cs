@@ -92,12 +92,26 @@ public sealed class JobTests(StandIn standIn)
     }
 
     [Fact]
-    public async Task RebuildPasswordAndConsoleAreNotSupportedForAServerThatIsThere()
+    public async Task RebuildIsNotSupportedForAServerThatIsThere()
     {
         var service = await _panel.RunningAsync();
 
         Assert.Equal(NotSupported, (await _panel.Plugin.RebuildServerAsync(new(_panel.Connection, service), default)).Outcome);
+    }
+
+    [Fact]
+    public async Task ResetPasswordIsNotSupportedForAServerThatIsThere()
+    {
+        var service = await _panel.RunningAsync();
+
         Assert.Equal(NotSupported, (await _panel.Plugin.ResetRootPasswordAsync(new(_panel.Connection, service), default)).Outcome);
+    }
+
+    [Fact]
+    public async Task ConsoleIsNotSupportedForAServerThatIsThere()
+    {
+        var service = await _panel.RunningAsync();
+
         Assert.Equal(NotSupported, (await _panel.Plugin.CreateConsoleSessionAsync(_panel.On(service), default)).Outcome);
     }
 

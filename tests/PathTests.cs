@@ -69,6 +69,7 @@ public sealed class PathTests(StandIn standIn)
 
         var error = await Assert.ThrowsAsync<ScalewayApiException>(() => _panel.Plugin.StopServerAsync(_panel.On(service), default));
         Assert.Equal(ScalewayApiFailureKind.Unsettled, error.Kind);
+        Assert.All(_panel.Handler.Log, entry => Assert.StartsWith("GET", entry));
         Assert.Null(await _panel.PowerStateAsync(service));
     }
 
