@@ -98,7 +98,11 @@ async Task<string> RunAsync(string[] words)
     };
 }
 
-PanelService Service(string id) => new(int.Parse(id), references.GetValueOrDefault(int.Parse(id)));
+PanelService Service(string id)
+{
+    var serviceId = int.Parse(id);
+    return new(serviceId, references.GetValueOrDefault(serviceId));
+}
 
 static string ActionLine(PanelActionResult result) => $"{result.Outcome} {result.Reason}".TrimEnd();
 
