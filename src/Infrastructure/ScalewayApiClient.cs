@@ -131,8 +131,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
         ScalewayResult<List<ScalewayPlan>> types = await ReadAllAsync<ScalewayServerTypesWire, ScalewayPlan>(
             query => ScalewayCall.Get("list server types", ScalewayPaths.ServerTypes(zone), query),
             page => (page.Servers ?? [])
-                .Where(entry => entry.Value is not null)
-                .Select(entry => ScalewayWireMapper.ToPlan(entry.Key, entry.Value!, byName))
+                .Select(entry => entry.Value is null ? null : ScalewayWireMapper.ToPlan(entry.Key, entry.Value, byName))
                 .ToList(),
             ct);
 
