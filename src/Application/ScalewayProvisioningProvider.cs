@@ -8,6 +8,7 @@ using Hostpanel.Sdk.Plugins.Provisioning;
 using Hostpanel.Sdk.Plugins.Results;
 using Hostpanel.Sdk.Plugins.VirtualServers;
 using Renrelia.Hostpanel.Plugins.Scaleway.Application.Interfaces;
+using Renrelia.Hostpanel.Plugins.Scaleway.Domain;
 using Renrelia.Hostpanel.Plugins.Scaleway.Infrastructure;
 using Renrelia.Hostpanel.Plugins.Scaleway.Infrastructure.Configuration;
 using Renrelia.Hostpanel.Plugins.Scaleway.Infrastructure.Storage;
@@ -195,7 +196,7 @@ public sealed class ScalewayProvisioningProvider : ProvisioningProviderBase, IVi
     /// </summary>
     private string? ConfiguredZone()
     {
-        return GetConfig("zone")?.Trim();
+        return GetConfig(ScalewayConfigKeys.Zone)?.Trim();
     }
 
     /// <summary>

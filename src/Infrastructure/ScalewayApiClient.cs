@@ -46,7 +46,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
     public async Task<ScalewayResult<ScalewayServer>> GetServerAsync(
         ScalewayServerRef server, CancellationToken ct)
     {
-        var call = ScalewayCall.Get("get server", ScalewayPaths.Server(server));
+        var call = ScalewayCall.Get(ScalewayOperations.GetServer, ScalewayPaths.Server(server));
         ScalewayResult<ScalewayServerEnvelopeWire> result = await _sender.SendAsync<ScalewayServerEnvelopeWire>(call, ct);
 
         if (result.Failure is { } failure)
@@ -63,7 +63,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
     {
         ScalewayResult<List<ScalewayServer>> found = await ReadAllAsync<ScalewayServerListWire, ScalewayServer>(
             query => ScalewayCall.Get(
-                "find servers",
+                ScalewayOperations.FindServers,
                 ScalewayPaths.Servers(zone),
                 [.. query, Pair(ProjectArgument, _projectId), Pair(NameArgument, name)]),
             page => (page.Servers ?? []).Select(wire => ScalewayWireMapper.ToServer(wire, zone)).ToList(),
@@ -87,7 +87,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
         }
 
         var call = ScalewayCall.Get(
-            "list servers",
+            ScalewayOperations.ListServers,
             ScalewayPaths.Servers(zone),
             [.. PageQuery(page), Pair(ProjectArgument, _projectId)]);
 
@@ -110,7 +110,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
     {
         ScalewayResult<List<KeyValuePair<string, string>>> availability = await ReadAllAsync<
             ScalewayAvailabilityListWire, KeyValuePair<string, string>>(
-            query => ScalewayCall.Get("list availability", ScalewayPaths.ServerTypesAvailability(zone), query),
+            query => ScalewayCall.Get(ScalewayOperations.ListAvailability, ScalewayPaths.ServerTypesAvailability(zone), query),
             page => (page.Servers ?? [])
                 .Select(entry => new KeyValuePair<string, string>(
                     entry.Key, entry.Value?.Availability)!)
@@ -129,7 +129,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
             .ToDictionary(entry => entry.Key, entry => entry.Value, StringComparer.Ordinal);
 
         ScalewayResult<List<ScalewayPlan>> types = await ReadAllAsync<ScalewayServerTypesWire, ScalewayPlan>(
-            query => ScalewayCall.Get("list server types", ScalewayPaths.ServerTypes(zone), query),
+            query => ScalewayCall.Get(ScalewayOperations.ListServerTypes, ScalewayPaths.ServerTypes(zone), query),
             page => (page.Servers ?? [])
                 .Select(entry => entry.Value is null ? null : ScalewayWireMapper.ToPlan(entry.Key, entry.Value, byName))
                 .ToList(),
@@ -149,7 +149,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
     {
         ScalewayResult<List<ScalewayImage>> found = await ReadAllAsync<ScalewayImageListWire, ScalewayImage>(
             query => ScalewayCall.Get(
-                "list images",
+                ScalewayOperations.ListImages,
                 ScalewayPaths.Images(zone),
                 [.. query, Pair(PublicArgument, "true")]),
             page => (page.Images ?? []).Select(ScalewayWireMapper.ToImage).ToList(),
@@ -164,7 +164,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
     public async Task<ScalewayResult<ScalewayImage>> GetImageAsync(
         string zone, string imageId, CancellationToken ct)
     {
-        var call = ScalewayCall.Get("get image", ScalewayPaths.Image(zone, imageId));
+        var call = ScalewayCall.Get(ScalewayOperations.GetImage, ScalewayPaths.Image(zone, imageId));
         ScalewayResult<ScalewayImageEnvelopeWire> result = await _sender.SendAsync<ScalewayImageEnvelopeWire>(call, ct);
 
         return result.Failure is { } failure
@@ -175,7 +175,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
     public async Task<ScalewayResult<IReadOnlyList<string>>> ListCompatibleTypesAsync(
         ScalewayServerRef server, CancellationToken ct)
     {
-        var call = ScalewayCall.Get("list compatible types", ScalewayPaths.CompatibleTypes(server));
+        var call = ScalewayCall.Get(ScalewayOperations.ListCompatibleTypes, ScalewayPaths.CompatibleTypes(server));
         ScalewayResult<ScalewayCompatibleTypesWire> result = await _sender.SendAsync<ScalewayCompatibleTypesWire>(call, ct);
 
         return result.Failure is { } failure
@@ -202,7 +202,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
             DynamicIpRequired: true);
 
         var call = ScalewayCall.Post(
-            "create server", ScalewayPaths.Servers(server.Zone), body);
+            ScalewayOperations.CreateServer, ScalewayPaths.Servers(server.Zone), body);
 
         ScalewayResult<ScalewayServerEnvelopeWire> result = await _sender.SendAsync<ScalewayServerEnvelopeWire>(call, ct);
 
@@ -215,7 +215,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
     public async Task<ScalewayResult<ScalewayServer>> PowerOnAsync(
         ScalewayServerRef server, CancellationToken ct)
     {
-        ScalewayResult action = await ActAsync(server, "power on", PowerOnAction, ct);
+        ScalewayResult action = await ActAsync(server, ScalewayOperations.PowerOn, PowerOnAction, ct);
 
         if (action.Failure is { } failure)
         {
@@ -225,14 +225,14 @@ internal sealed class ScalewayApiClient : IScalewayApi
         // The server returned is the one seen once it reports Running, not the reply to the
         // action. This wait uses CreateWait, while power off and delete use ChangeWait.
         ScalewayServer booted = await _waiter.WaitForAsync(
-            server, "power on", ScalewayServerState.Running, ScalewayPolling.CreateWait, ct);
+            server, ScalewayOperations.PowerOn, ScalewayServerState.Running, ScalewayPolling.CreateWait, ct);
 
         return ScalewayResult<ScalewayServer>.Accept(booted);
     }
 
     public async Task<ScalewayResult> PowerOffAsync(ScalewayServerRef server, CancellationToken ct)
     {
-        ScalewayResult action = await ActAsync(server, "power off", PowerOffAction, ct);
+        ScalewayResult action = await ActAsync(server, ScalewayOperations.PowerOff, PowerOffAction, ct);
 
         if (action.Failure is not null)
         {
@@ -242,7 +242,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
         // Success is reported only after the server reports Stopped. The server object the waiter
         // returns is not used.
         await _waiter.WaitForAsync(
-            server, "power off", ScalewayServerState.Stopped, ScalewayPolling.ChangeWait, ct);
+            server, ScalewayOperations.PowerOff, ScalewayServerState.Stopped, ScalewayPolling.ChangeWait, ct);
 
         return ScalewayResult.Accept();
     }
@@ -251,14 +251,14 @@ internal sealed class ScalewayApiClient : IScalewayApi
     /// Reboot returns as soon as the action is accepted and does not wait for any state.
     /// </summary>
     public Task<ScalewayResult> RebootAsync(ScalewayServerRef server, CancellationToken ct)
-        => ActAsync(server, RebootAction, RebootAction, ct);
+        => ActAsync(server, ScalewayOperations.Reboot, RebootAction, ct);
 
     public Task<ScalewayResult> ChangeTypeAsync(
         ScalewayServerRef server, string commercialType, CancellationToken ct)
     {
         // The type change is sent as a PATCH and returns without waiting for the server.
         var call = ScalewayCall.Patch(
-            "change type", ScalewayPaths.Server(server), new ScalewayChangeTypeWire(commercialType));
+            ScalewayOperations.ChangeType, ScalewayPaths.Server(server), new ScalewayChangeTypeWire(commercialType));
 
         return _sender.SendAsync(call, ct);
     }
@@ -266,7 +266,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
     public async Task<ScalewayResult> DeleteServerAsync(
         ScalewayServerRef server, CancellationToken ct)
     {
-        var call = ScalewayCall.Delete("delete server", ScalewayPaths.Server(server));
+        var call = ScalewayCall.Delete(ScalewayOperations.DeleteServer, ScalewayPaths.Server(server));
         ScalewayResult result = await _sender.SendAsync(call, ct);
 
         if (result.Failure is not null)
@@ -275,7 +275,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
         }
 
         // Success is reported only after the server can no longer be found.
-        await _waiter.WaitUntilGoneAsync(server, "delete server", ScalewayPolling.ChangeWait, ct);
+        await _waiter.WaitUntilGoneAsync(server, ScalewayOperations.DeleteServer, ScalewayPolling.ChangeWait, ct);
 
         return ScalewayResult.Accept();
     }
@@ -285,7 +285,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
     {
         // The volume kind picks the endpoint. An unknown kind throws before any request is sent.
         var call = ScalewayCall.Delete(
-            "delete volume",
+            ScalewayOperations.DeleteVolume,
             volume.Kind switch
             {
                 ScalewayVolumeKind.Instance => ScalewayPaths.InstanceVolume(zone, volume.Id),
@@ -316,7 +316,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
     private static List<KeyValuePair<string, string>> PageQuery(int page) =>
         [
             Pair(PageArgument, page.ToString(CultureInfo.InvariantCulture)),
-            Pair(PerPageArgument, 100.ToString(CultureInfo.InvariantCulture)),
+            Pair(PerPageArgument, ScalewayPaging.PageSize.ToString(CultureInfo.InvariantCulture)),
         ];
 
     private async Task<ScalewayResult<List<TItem>>> ReadAllAsync<TWire, TItem>(
@@ -329,7 +329,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
 
         // Follows at most 200 pages of 100, so a listing is read to 20,000 items; past that it
         // throws rather than returning a partial list.
-        for (int page = 1; page <= 200; page++)
+        for (int page = ScalewayPaging.FirstPage; page <= ScalewayPaging.MaxPages; page++)
         {
             ScalewayResult<TWire> result = await _sender.SendAsync<TWire>(callFor(PageQuery(page)), ct);
 
@@ -344,7 +344,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
 
             // A short page ends the listing. A listing of exactly 100 items therefore costs one
             // more request, whose empty page ends the loop.
-            if (batch.Count < 100)
+            if (batch.Count < ScalewayPaging.PageSize)
             {
                 return ScalewayResult<List<TItem>>.Accept(items);
             }

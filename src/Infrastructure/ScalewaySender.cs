@@ -251,7 +251,7 @@ internal sealed class ScalewaySender
     private HttpRequestMessage BuildMessage(ScalewayCall call)
     {
         var message = new HttpRequestMessage(call.Method, _endpoint.Resolve(call.Path, call.Query));
-        message.Headers.Add("X-Auth-Token", _endpoint.SecretKey());
+        message.Headers.Add(ScalewayEndpoint.AuthHeader, _endpoint.SecretKey());
         message.Headers.Accept.Add(new(JsonMediaType));
 
         // A null body attaches no content, so a GET or DELETE carries no Content-Type.

@@ -23,7 +23,7 @@ public sealed class ScalewayEndpoint
     /// <summary>Joins a query argument's key to its value.</summary>
     private const string ValueSeparator = "=";
 
-    private static readonly Uri ApiAddress = new UriBuilder(Uri.UriSchemeHttps, "api.scaleway.com", 443).Uri;
+    private static readonly Uri ApiAddress = new UriBuilder(Uri.UriSchemeHttps, ScalewayConnectionDefaults.Host, ScalewayConnectionDefaults.Port).Uri;
 
     private readonly string _secretKey;
 
@@ -93,8 +93,8 @@ public sealed class ScalewayEndpoint
     {
         // The hostname match ignores case. A missing port means the HTTPS default, so only null or
         // 443 is accepted.
-        return string.Equals(server.Hostname, "api.scaleway.com", StringComparison.OrdinalIgnoreCase)
-            && (server.Port is null || server.Port == 443);
+        return string.Equals(server.Hostname, ScalewayConnectionDefaults.Host, StringComparison.OrdinalIgnoreCase)
+            && (server.Port is null || server.Port == ScalewayConnectionDefaults.Port);
     }
 
     private static bool IsUnsafeInHeader(char character) => char.IsWhiteSpace(character) || char.IsControl(character);

@@ -19,7 +19,7 @@ internal sealed class ScalewayMarkStore(IPluginStore store) : IScalewayMarks
         var key = ScalewayMarkKeys.For(serverId, mark);
         if (present)
         {
-            await store.SetAsync(key, "1", ct);
+            await store.SetAsync(key, ScalewayMarkKeys.SetValue, ct);
         }
         else
         {
