@@ -122,7 +122,7 @@ internal sealed class ScalewayLifecycleOperations
             return PanelActionResult.AlreadyDone();
         }
 
-        return await DeleteServerWithVolumesAsync(api, location!, service.ServiceId, ct);
+        return await DeleteServerWithVolumesAsync(api, location, service.ServiceId, ct);
     }
 
     /// <summary>
@@ -148,7 +148,7 @@ internal sealed class ScalewayLifecycleOperations
             return ScalewayServerAccess.ActionFor(failure);
         }
 
-        var settled = server.Value!;
+        var settled = server.Value;
         ScalewayServerAccess.RequireSettled(settled);
 
         // A null volume list means a volume of a type that cannot be deleted. Throwing before
@@ -231,7 +231,7 @@ internal sealed class ScalewayLifecycleOperations
             return await RefusedAfterCreateAsync(api, earlier.Location, serviceId, powerFailure, ct);
         }
 
-        return ValueResult<VirtualServerInstance, PanelRefusalReason>.AlreadyDone(Described(powered.Value!));
+        return ValueResult<VirtualServerInstance, PanelRefusalReason>.AlreadyDone(Described(powered.Value));
     }
 
     /// <summary>
@@ -282,7 +282,7 @@ internal sealed class ScalewayLifecycleOperations
             return ScalewayErrors.ToRefusal(failure);
         }
 
-        var plan = plans.Value!.FirstOrDefault(candidate => candidate.Name == planName);
+        var plan = plans.Value.FirstOrDefault(candidate => candidate.Name == planName);
         if (plan is null)
         {
             return PanelRefusalReason.PackageNotFound;
@@ -300,7 +300,7 @@ internal sealed class ScalewayLifecycleOperations
 
         // The image must be available and built for the plan's architecture; an available image of
         // another architecture is still refused.
-        return image.Value!.IsAvailable && image.Value.Arch == plan.Arch
+        return image.Value.IsAvailable && image.Value.Arch == plan.Arch
             ? null
             : PanelRefusalReason.OperatingSystemUnavailable;
     }

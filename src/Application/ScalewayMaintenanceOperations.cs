@@ -40,7 +40,7 @@ internal sealed class ScalewayMaintenanceOperations
             return ScalewayServerAccess.ActionFor(failure);
         }
 
-        var server = loaded.Value!;
+        var server = loaded.Value;
         var location = server.Location;
 
         // A suspended server keeps its state exactly as it was, so any plan
@@ -76,7 +76,7 @@ internal sealed class ScalewayMaintenanceOperations
             }
 
             // Ordinal comparison: the target must match a compatible type exactly, including case.
-            if (!compatible.Value!.Contains(target, StringComparer.Ordinal))
+            if (!compatible.Value.Contains(target, StringComparer.Ordinal))
             {
                 // The restore here matters only when an earlier attempt recorded the server as
                 // running; otherwise the refusal comes back unchanged.

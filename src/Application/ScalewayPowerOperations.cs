@@ -26,7 +26,7 @@ internal sealed class ScalewayPowerOperations(ILogger logger, IScalewayMarks mar
         ScalewayResult<ScalewayServer> inspection = await ScalewayServerAccess.LoadAsync(api, service, ct);
 
         if (inspection.Failure is { } refused) return ScalewayServerAccess.ActionFor(refused);
-        ScalewayServer server = inspection.Value!;
+        ScalewayServer server = inspection.Value;
 
         // Suspension is checked before the running state, so a suspended service gets the
         // suspended answer even when its instance is already up.
@@ -36,8 +36,7 @@ internal sealed class ScalewayPowerOperations(ILogger logger, IScalewayMarks mar
         if (server.IsRunning) return PanelActionResult.AlreadyDone();
         ScalewayServerAccess.RequireSettled(server);
 
-        ScalewayFailure? failure = (await api.PowerOnAsync(server.Location, ct)).Failure;
-        if (failure is { } problem) return ScalewayServerAccess.ActionFor(problem);
+        if ((await api.PowerOnAsync(server.Location, ct)).Failure is { } problem) return ScalewayServerAccess.ActionFor(problem);
 
         _logger.LogInformation("Scaleway server of service {ServiceId} powered on.", service.ServiceId);
         return PanelActionResult.Done();
@@ -51,7 +50,7 @@ internal sealed class ScalewayPowerOperations(ILogger logger, IScalewayMarks mar
         ScalewayResult<ScalewayServer> inspection = await ScalewayServerAccess.LoadAsync(api, service, ct);
 
         if (inspection.Failure is { } refused) return ScalewayServerAccess.ActionFor(refused);
-        ScalewayServer server = inspection.Value!;
+        ScalewayServer server = inspection.Value;
         // There is no suspension check here, so stopping is allowed on a suspended service. An
         // instance that is already off returns AlreadyDone before the settle check.
         if (server.IsPoweredOff) return PanelActionResult.AlreadyDone();
@@ -73,7 +72,7 @@ internal sealed class ScalewayPowerOperations(ILogger logger, IScalewayMarks mar
         ScalewayResult<ScalewayServer> inspection = await ScalewayServerAccess.LoadAsync(api, service, ct);
 
         if (inspection.Failure is { } refused) return ScalewayServerAccess.ActionFor(refused);
-        ScalewayServer server = inspection.Value!;
+        ScalewayServer server = inspection.Value;
 
         if (await _marks.IsSetAsync(server.Location.Id, ScalewayMark.Suspended, ct))
             return ScalewayServerAccess.Suspended();
@@ -100,7 +99,7 @@ internal sealed class ScalewayPowerOperations(ILogger logger, IScalewayMarks mar
         ScalewayResult<ScalewayServer> inspection = await ScalewayServerAccess.LoadAsync(api, service, ct);
 
         if (inspection.Failure is { } refused) return ScalewayServerAccess.ActionFor(refused);
-        ScalewayServer server = inspection.Value!;
+        ScalewayServer server = inspection.Value;
         ScalewayServerAccess.RequireSettled(server);
 
         bool changed = false;
@@ -135,7 +134,7 @@ internal sealed class ScalewayPowerOperations(ILogger logger, IScalewayMarks mar
         ScalewayResult<ScalewayServer> inspection = await ScalewayServerAccess.LoadAsync(api, service, ct);
 
         if (inspection.Failure is { } refused) return ScalewayServerAccess.ActionFor(refused);
-        ScalewayServer server = inspection.Value!;
+        ScalewayServer server = inspection.Value;
 
         // There is no settle check and no power-on here. Only the mark is cleared, and a service
         // without the mark returns AlreadyDone.

@@ -113,7 +113,7 @@ internal sealed class ScalewayApiClient : IScalewayApi
             query => ScalewayCall.Get(ScalewayOperations.ListAvailability, ScalewayPaths.ServerTypesAvailability(zone), query),
             page => (page.Servers ?? [])
                 .Select(entry => new KeyValuePair<string, string>(
-                    entry.Key, entry.Value?.Availability)!)
+                    entry.Key, entry.Value?.Availability))
                 .ToList(),
             ct);
 

@@ -63,7 +63,7 @@ public sealed class ScalewayEndpoint
 
         // The host check runs last. A connection only counts as the API when the key and project
         // id already passed.
-        return IsApiServer(server) ? new ScalewayEndpoint(secretKey, projectId!) : null;
+        return IsApiServer(server) ? new ScalewayEndpoint(secretKey, projectId) : null;
     }
 
     /// <summary>Builds one absolute address under the base address.</summary>
