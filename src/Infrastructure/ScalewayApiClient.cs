@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.InteropServices;
 using Renrelia.Hostpanel.Plugins.Scaleway.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.Scaleway.Domain;
 using Renrelia.Hostpanel.Plugins.Scaleway.Domain.Enums;
